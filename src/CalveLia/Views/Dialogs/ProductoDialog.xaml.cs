@@ -1,0 +1,150 @@
+using System;
+using System.Linq;
+using System.Windows;
+using System.Windows.Input;
+using CalveLia.Data;
+using CalveLia.Models;
+
+namespace CalveLia.Views.Dialogs;
+
+public partial class ProductoDialog : Window
+{
+    private readonly Producto? _productoOriginal;
+
+    public ProductoDialog(Producto? producto = null)
+    {
+        InitializeComponent();
+        _productoOriginal = producto;
+
+        CargarCategorias();
+
+        if (_productoOriginal != null)
+        {
+            TxtTitulo.Text = "Modificar Artículo / Producto";
+            TxtNombre.Text = _productoOriginal.Nombre;
+            TxtCodigoBarra.Text = _productoOriginal.CodigoBarra;
+            TxtCodigoInterno.Text = _productoOriginal.CodigoInterno;
+            CmbCategorias.SelectedValue = _productoOriginal.CategoriaId;
+            TxtPrecioCosto.Text = _productoOriginal.PrecioCosto.ToString("0.##");
+            TxtPrecioVenta.Text = _productoOriginal.PrecioVenta.ToString("0.##");
+            TxtStockActual.Text = _productoOriginal.StockActual.ToString("0.##");
+            TxtStockMinimo.Text = _productoOriginal.StockMinimo.ToString("0.##");
+            ChkEsPesable.IsChecked = _productoOriginal.EsPesable;
+            ChkBotonRapido.IsChecked = _productoOriginal.BotonRapido;
+        }
+        else
+        {
+            TxtTitulo.Text = "Nuevo Artículo / Producto";
+        }
+    }
+
+    private void CargarCategorias()
+    {
+        try
+        {
+            using var db = new AppDbContext();
+            var cats = db.Categorias.Where(c => c.Activo).ToList();
+            CmbCategorias.ItemsSource = cats;
+            if (cats.Any()) CmbCategorias.SelectedIndex = 0;
+        }
+        catch { }
+    }
+
+    private void BtnGuardar_Click(object sender, RoutedEventArgs e)
+    {
+        string nombre = TxtNombre.Text.Trim();
+        if (string.IsNullOrWhiteSpace(nombre))
+        {
+            MessageBox.Show("Por favor ingrese el nombre del producto.", "Campo Obligatorio", MessageBoxButton.OK, MessageBoxImage.Warning);
+            TxtNombre.Focus();
+            return;
+        }
+
+        if (!decimal.TryParse(TxtPrecioVenta.Text, out decimal precioVenta) || precioVenta < 0)
+        {
+            MessageBox.Show("Por favor ingrese un precio de venta válido.", "Valor Inválido", MessageBoxButton.OK, MessageBoxImage.Warning);
+            TxtPrecioVenta.Focus();
+            return;
+        }
+
+        decimal.TryParse(TxtPrecioCosto.Text, out decimal precioCosto);
+        decimal.TryParse(TxtStockActual.Text, out decimal stock);
+        decimal.TryParse(TxtStockMinimo.Text, out decimal stockMin);
+        string colorStr = (CmbColorBoton.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() ?? "#F57C00";
+        string umStr = (CmbUnidadMedida.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content?.ToString() ?? "un";
+
+        try
+        {
+            using var db = new AppDbContext();
+
+            if (_productoOriginal != null)
+            {
+                var existente = db.Productos.Find(_productoOriginal.Id);
+                if (existente != null)
+                {
+                    existente.Nombre = nombre;
+                    existente.CodigoBarra = TxtCodigoBarra.Text.Trim();
+                    existente.CodigoInterno = TxtCodigoInterno.Text.Trim();
+                    existente.CategoriaId = (int?)(CmbCategorias.SelectedValue ?? 1);
+                    existente.PrecioCosto = precioCosto;
+                    existente.PrecioVenta = precioVenta;
+                    existente.StockActual = stock;
+                    existente.StockMinimo = stockMin;
+                    existente.EsPesable = ChkEsPesable.IsChecked ?? false;
+                    existente.UnidadMedida = umStr;
+                    existente.BotonRapido = ChkBotonRapido.IsChecked ?? false;
+                    existente.ColorBoton = colorStr;
+                    db.SaveChanges();
+                }
+            }
+            else
+            {
+                var nuevo = new Producto
+                {
+                    Nombre = nombre,
+                    CodigoBarra = TxtCodigoBarra.Text.Trim(),
+                    CodigoInterno = TxtCodigoInterno.Text.Trim(),
+                    CategoriaId = (int?)(CmbCategorias.SelectedValue ?? 1),
+                    PrecioCosto = precioCosto,
+                    PrecioVenta = precioVenta,
+                    StockActual = stock,
+                    StockMinimo = stockMin,
+                    EsPesable = ChkEsPesable.IsChecked ?? false,
+                    UnidadMedida = umStr,
+                    BotonRapido = ChkBotonRapido.IsChecked ?? false,
+                    ColorBoton = colorStr,
+                    Activo = true
+                };
+                db.Productos.Add(nuevo);
+                db.SaveChanges();
+            }
+
+            DialogResult = true;
+            Close();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Error guardando el producto: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+    }
+
+    private void BtnCancelar_Click(object sender, RoutedEventArgs e)
+    {
+        DialogResult = false;
+        Close();
+    }
+
+    private void Window_KeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Escape)
+        {
+            BtnCancelar_Click(sender, e);
+            e.Handled = true;
+        }
+        else if (e.Key == Key.Enter && Keyboard.Modifiers == ModifierKeys.None)
+        {
+            BtnGuardar_Click(sender, e);
+            e.Handled = true;
+        }
+    }
+}
