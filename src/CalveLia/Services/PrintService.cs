@@ -223,7 +223,7 @@ namespace CalveLia.Services
         }
 
         // ─── Helpers ───────────────────────────────────────────────────────────
-        private static ConfiguracionComercio ObtenerConfig()
+        internal static ConfiguracionComercio ObtenerConfig()
         {
             try
             {
