@@ -22,6 +22,7 @@ namespace CalveLia.ViewModels
         private string _scannerText = string.Empty;
 
         [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(Total))]
         private decimal _descuento = 0;
 
         [ObservableProperty]

@@ -71,6 +71,7 @@ public partial class CerrarCajaDialog : Window
                 tDb.Diferencia = diff;
                 tDb.Estado = "CERRADO";
                 db.SaveChanges();
+                CalveLia.Services.BackupService.CrearBackupComprimido();
 
                 if (ChkImprimirArqueo.IsChecked == true)
                 {
