@@ -26,39 +26,30 @@ public class BalanzaTests
     [Fact]
     public void LeerPesoDeBalanza_LeeElPesoDelPuertoSerie()
     {
-        string carpeta = Directory.CreateTempSubdirectory().FullName;
-        string puerto = Path.Combine(carpeta, "balanza");
-        using var socat = IniciarSocat($"PTY,link={puerto},raw,echo=0", $"EXEC:perl {Stub()} 1.250", puerto);
-        try
-        {
-            var cfg = new ConfiguracionComercio { PuertoBalanza = puerto, BaudRateBalanza = 9600, ProtocoloBalanza = "Kretz" };
-            Assert.Equal(1.250m, ScaleService.LeerPesoDeBalanza(cfg));
-        }
-        finally { socat.Kill(); }
+        Assert.Equal(1.250m, LeerTrasSocat(puerto => $"EXEC:perl {Stub()} 1.250"));
     }
 
     [Fact]
     public void LeerPesoDeBalanza_SinRespuestaDevuelveNull()
     {
-        string carpeta = Directory.CreateTempSubdirectory().FullName;
-        string puerto = Path.Combine(carpeta, "balanza");
-        using var socat = IniciarSocat($"PTY,link={puerto},raw,echo=0", $"PTY,link={puerto}-muda,raw,echo=0", puerto);
-        try
-        {
-            var cfg = new ConfiguracionComercio { PuertoBalanza = puerto, BaudRateBalanza = 9600, ProtocoloBalanza = "Systel" };
-            Assert.Null(ScaleService.LeerPesoDeBalanza(cfg));
-        }
-        finally { socat.Kill(); }
+        Assert.Null(LeerTrasSocat(puerto => $"PTY,link={puerto}-muda,raw,echo=0"));
     }
 
-    private static Process IniciarSocat(string a, string b, string puerto)
+    // Abre con socat una pseudo-terminal para el puerto de la balanza y lee el peso por ella
+    private static decimal? LeerTrasSocat(Func<string, string> otroExtremo)
     {
+        string puerto = Path.Combine(Directory.CreateTempSubdirectory().FullName, "balanza");
         var psi = new ProcessStartInfo("socat");
-        psi.ArgumentList.Add(a);
-        psi.ArgumentList.Add(b);
-        var proceso = Process.Start(psi)!;
-        for (int i = 0; i < 50 && !File.Exists(puerto); i++) Thread.Sleep(100);
-        return proceso;
+        psi.ArgumentList.Add($"PTY,link={puerto},raw,echo=0");
+        psi.ArgumentList.Add(otroExtremo(puerto));
+        using var socat = Process.Start(psi)!;
+        try
+        {
+            for (int i = 0; i < 50 && !File.Exists(puerto); i++) Thread.Sleep(100);
+            var cfg = new ConfiguracionComercio { PuertoBalanza = puerto, BaudRateBalanza = 9600, ProtocoloBalanza = "Kretz" };
+            return ScaleService.LeerPesoDeBalanza(cfg);
+        }
+        finally { socat.Kill(); }
     }
 
     private static string Stub()

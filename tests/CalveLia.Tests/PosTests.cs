@@ -27,7 +27,7 @@ public class PosTests
     public void BuscarSugerencias_PorNombreYCodigoInternoDesdeDosCaracteres()
     {
         var vm = new PosViewModel();
-        vm.BuscarSugerencias("ALFAJOR");
+        vm.ScannerText = "ALFAJOR";
         Assert.Equal(2, vm.Sugerencias.Count);
 
         vm.BuscarSugerencias("30");
