@@ -27,6 +27,7 @@ namespace CalveLia.Services
             string destZipPath = Path.Combine(BackupsFolder, fileName);
 
             // 3. Comprimir la base de datos (incluyendo archivo WAL si existe por concurrencia)
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             using (ZipArchive zip = ZipFile.Open(destZipPath, ZipArchiveMode.Create))
             {
                 zip.CreateEntryFromFile(dbPath, "calvelia.db", CompressionLevel.Optimal);

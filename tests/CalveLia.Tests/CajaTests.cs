@@ -53,14 +53,18 @@ public class CajaTests
             Thread.Sleep(10);
         }
 
+        var vm = new CajaViewModel();
         string nombre = BackupService.CrearBackupComprimido("manual");
+
+        // The pooled connections are closed, so Windows can open the file for the zip.
+        Assert.DoesNotContain(new DirectoryInfo("/proc/self/fd").GetFiles(), fd => fd.LinkTarget == AppDbContext.DbPath);
 
         using (var zip = ZipFile.OpenRead(Path.Combine(BackupService.BackupsFolder, nombre)))
             Assert.Contains(zip.Entries, e => e.FullName == "calvelia.db");
         Assert.Equal(30, Directory.GetFiles(BackupService.BackupsFolder, "*.zip").Length);
         Assert.False(File.Exists(Path.Combine(BackupService.BackupsFolder, "viejo_00.zip")));
 
-        var vm = new CajaViewModel();
+        vm.CargarBackups();
         Assert.Equal(nombre, vm.BackupsDisponibles[0]);
     }
 }
