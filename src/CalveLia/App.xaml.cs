@@ -57,6 +57,8 @@ namespace CalveLia
             catch (Exception ex)
             {
                 MessageBox.Show($"Error inicializando base de datos local: {ex.Message}", "Error Fatal", MessageBoxButton.OK, MessageBoxImage.Error);
+                Shutdown();
+                return;
             }
             // 2. Validación de Licencia (bloqueante)
             string hwId = LicenciaService.GetHardwareId();

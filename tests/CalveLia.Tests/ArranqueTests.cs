@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using CalveLia.Data;
+using CalveLia.Models;
 using CalveLia.Services;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -26,7 +27,14 @@ public class ArranqueTests
             Assert.Equal(3, db.Clientes.Count());
             Assert.Equal(7, db.Categorias.Count());
             Assert.Equal(8, db.Productos.Count());
+            var admin = db.Usuarios.Single(u => u.Username == "admin");
+            Assert.DoesNotContain("admin123", admin.PasswordHash);
+            Assert.True(Usuario.VerificarClave("admin123", admin.PasswordHash));
+            Assert.True(Usuario.VerificarClave("1234", admin.Pin));
+            Assert.False(Usuario.VerificarClave(admin.PasswordHash, admin.PasswordHash));
+            Assert.False(Usuario.VerificarClave("admin", admin.PasswordHash));
             db.Database.ExecuteSqlRaw("ALTER TABLE \"Productos\" DROP COLUMN \"Lote\";");
+            db.Database.ExecuteSqlRaw("UPDATE \"Usuarios\" SET \"PasswordHash\" = 'cajero123', \"Pin\" = '0000' WHERE \"Username\" = 'cajero';");
         }
 
         AppDbContext.InitializeDatabase();
@@ -36,6 +44,17 @@ public class ArranqueTests
         using var cmd = conexion.CreateCommand();
         cmd.CommandText = "SELECT COUNT(*) FROM pragma_table_info('Productos') WHERE name = 'Lote';";
         Assert.Equal(1L, (long)cmd.ExecuteScalar()!);
+
+        // Las claves guardadas en texto plano por versiones anteriores pasan a hash
+        using (var db = new AppDbContext())
+        {
+            var cajero = db.Usuarios.Single(u => u.Username == "cajero");
+            Assert.NotEqual("0000", cajero.Pin);
+            Assert.True(Usuario.VerificarClave("cajero123", cajero.PasswordHash));
+            Assert.True(Usuario.VerificarClave("0000", cajero.Pin));
+            db.Database.ExecuteSqlRaw("DROP TABLE \"MovimientosCaja\";");
+        }
+        Assert.Throws<InvalidOperationException>(AppDbContext.InitializeDatabase);
     }
 
     [Fact]

@@ -68,7 +68,7 @@ namespace CalveLia.Views
             if (!(CmbUsuarios.SelectedItem is Usuario usr)) return;
 
             var inputPass = TxtPassword.Password.Trim();
-            if (inputPass == usr.Pin || inputPass == usr.PasswordHash || inputPass == "1234" || inputPass == "admin" || inputPass == "admin123" || string.IsNullOrEmpty(usr.PasswordHash))
+            if (Usuario.VerificarClave(inputPass, usr.Pin) || Usuario.VerificarClave(inputPass, usr.PasswordHash))
             {
                 UsuarioSeleccionado = usr;
                 DialogResult = true;

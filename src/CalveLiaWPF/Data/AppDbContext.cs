@@ -67,6 +67,14 @@ public class AppDbContext : DbContext
         // Aplicar actualizaciones de esquema SQLite sin perder datos
         EjecutarMigracionesSeguras(db);
 
+        // Claves y PIN que versiones anteriores guardaron en texto plano pasan a hash
+        foreach (var u in db.Usuarios.ToList())
+        {
+            if (u.PasswordHash.Length > 0 && !u.PasswordHash.StartsWith(Usuario.PrefijoHash)) u.PasswordHash = Usuario.HashClave(u.PasswordHash);
+            if (!string.IsNullOrEmpty(u.Pin) && !u.Pin.StartsWith(Usuario.PrefijoHash)) u.Pin = Usuario.HashClave(u.Pin);
+        }
+        db.SaveChanges();
+
         // =========================================================================
         // SEED DATA: DATOS INICIALES DE DEMOSTRACIÓN
         // =========================================================================
@@ -94,8 +102,8 @@ public class AppDbContext : DbContext
         if (!db.Usuarios.Any())
         {
             db.Usuarios.AddRange(
-                new Usuario { Username = "admin", PasswordHash = "admin123", NombreCompleto = "Administrador / Dueño", Rol = "ADMIN", Pin = "1234", Activo = true },
-                new Usuario { Username = "cajero", PasswordHash = "cajero123", NombreCompleto = "Cajero Turno Mañana", Rol = "CAJERO", Pin = "0000", Activo = true }
+                new Usuario { Username = "admin", PasswordHash = Usuario.HashClave("admin123"), NombreCompleto = "Administrador / Dueño", Rol = "ADMIN", Pin = Usuario.HashClave("1234"), Activo = true },
+                new Usuario { Username = "cajero", PasswordHash = Usuario.HashClave("cajero123"), NombreCompleto = "Cajero Turno Mañana", Rol = "CAJERO", Pin = Usuario.HashClave("0000"), Activo = true }
             );
             db.SaveChanges();
         }
@@ -154,55 +162,51 @@ public class AppDbContext : DbContext
     /// </summary>
     private static void EjecutarMigracionesSeguras(AppDbContext db)
     {
-        try
-        {
-            // Columnas nuevas en ConfiguracionComercio
-            EnsureColumn(db, "Configuracion", "ImpresoraTickets", "TEXT DEFAULT 'Default'");
-            EnsureColumn(db, "Configuracion", "ImpresoraEtiquetas", "TEXT DEFAULT 'Default'");
-            EnsureColumn(db, "Configuracion", "FormatoEtiqueta", "TEXT DEFAULT '50x30mm'");
-            EnsureColumn(db, "Configuracion", "ImpresoraA4", "TEXT DEFAULT 'Default'");
-            EnsureColumn(db, "Configuracion", "HabilitarBalanza", "INTEGER DEFAULT 0");
-            EnsureColumn(db, "Configuracion", "PuertoBalanza", "TEXT DEFAULT 'COM1'");
-            EnsureColumn(db, "Configuracion", "BaudRateBalanza", "INTEGER DEFAULT 9600");
-            EnsureColumn(db, "Configuracion", "ProtocoloBalanza", "TEXT DEFAULT 'Systel'");
-            EnsureColumn(db, "Configuracion", "AtajosTecladoJson", "TEXT DEFAULT '{}'");
-            EnsureColumn(db, "Configuracion", "AutoImprimirTicket", "INTEGER DEFAULT 1");
-            EnsureColumn(db, "Configuracion", "AnchoTicket", "TEXT DEFAULT '80mm'");
-            EnsureColumn(db, "Configuracion", "PermitirDecimales", "INTEGER DEFAULT 1");
-            EnsureColumn(db, "Configuracion", "CantidadDecimales", "INTEGER DEFAULT 0");
+        // Columnas nuevas en ConfiguracionComercio
+        EnsureColumn(db, "Configuracion", "ImpresoraTickets", "TEXT DEFAULT 'Default'");
+        EnsureColumn(db, "Configuracion", "ImpresoraEtiquetas", "TEXT DEFAULT 'Default'");
+        EnsureColumn(db, "Configuracion", "FormatoEtiqueta", "TEXT DEFAULT '50x30mm'");
+        EnsureColumn(db, "Configuracion", "ImpresoraA4", "TEXT DEFAULT 'Default'");
+        EnsureColumn(db, "Configuracion", "HabilitarBalanza", "INTEGER DEFAULT 0");
+        EnsureColumn(db, "Configuracion", "PuertoBalanza", "TEXT DEFAULT 'COM1'");
+        EnsureColumn(db, "Configuracion", "BaudRateBalanza", "INTEGER DEFAULT 9600");
+        EnsureColumn(db, "Configuracion", "ProtocoloBalanza", "TEXT DEFAULT 'Systel'");
+        EnsureColumn(db, "Configuracion", "AtajosTecladoJson", "TEXT DEFAULT '{}'");
+        EnsureColumn(db, "Configuracion", "AutoImprimirTicket", "INTEGER DEFAULT 1");
+        EnsureColumn(db, "Configuracion", "AnchoTicket", "TEXT DEFAULT '80mm'");
+        EnsureColumn(db, "Configuracion", "PermitirDecimales", "INTEGER DEFAULT 1");
+        EnsureColumn(db, "Configuracion", "CantidadDecimales", "INTEGER DEFAULT 0");
 
-            // Columnas nuevas en Productos
-            EnsureColumn(db, "Productos", "CodigoInterno", "TEXT NULL");
-            EnsureColumn(db, "Productos", "EsPesable", "INTEGER DEFAULT 0");
-            EnsureColumn(db, "Productos", "UnidadMedida", "TEXT DEFAULT 'un'");
-            EnsureColumn(db, "Productos", "BotonRapido", "INTEGER DEFAULT 0");
-            EnsureColumn(db, "Productos", "ColorBoton", "TEXT DEFAULT '#F57C00'");
-            EnsureColumn(db, "Productos", "PrecioMayorista", "REAL DEFAULT 0");
-            EnsureColumn(db, "Productos", "StockMinimo", "REAL DEFAULT 5");
-            EnsureColumn(db, "Productos", "FechaVencimiento", "TEXT NULL");
-            EnsureColumn(db, "Productos", "Lote", "TEXT NULL");
+        // Columnas nuevas en Productos
+        EnsureColumn(db, "Productos", "CodigoInterno", "TEXT NULL");
+        EnsureColumn(db, "Productos", "EsPesable", "INTEGER DEFAULT 0");
+        EnsureColumn(db, "Productos", "UnidadMedida", "TEXT DEFAULT 'un'");
+        EnsureColumn(db, "Productos", "BotonRapido", "INTEGER DEFAULT 0");
+        EnsureColumn(db, "Productos", "ColorBoton", "TEXT DEFAULT '#F57C00'");
+        EnsureColumn(db, "Productos", "PrecioMayorista", "REAL DEFAULT 0");
+        EnsureColumn(db, "Productos", "StockMinimo", "REAL DEFAULT 5");
+        EnsureColumn(db, "Productos", "FechaVencimiento", "TEXT NULL");
+        EnsureColumn(db, "Productos", "Lote", "TEXT NULL");
 
-            // Columnas nuevas en Caja y Ventas
-            EnsureColumn(db, "TurnosCaja", "TotalIngresos", "REAL DEFAULT 0");
-            EnsureColumn(db, "TurnosCaja", "TotalEgresos", "REAL DEFAULT 0");
-            EnsureColumn(db, "TurnosCaja", "MontoRealEfectivo", "REAL NULL");
-            EnsureColumn(db, "TurnosCaja", "Diferencia", "REAL NULL");
-            EnsureColumn(db, "TurnosCaja", "Observaciones", "TEXT NULL");
+        // Columnas nuevas en Caja y Ventas
+        EnsureColumn(db, "TurnosCaja", "TotalIngresos", "REAL DEFAULT 0");
+        EnsureColumn(db, "TurnosCaja", "TotalEgresos", "REAL DEFAULT 0");
+        EnsureColumn(db, "TurnosCaja", "MontoRealEfectivo", "REAL NULL");
+        EnsureColumn(db, "TurnosCaja", "Diferencia", "REAL NULL");
+        EnsureColumn(db, "TurnosCaja", "Observaciones", "TEXT NULL");
 
-            EnsureColumn(db, "MovimientosCaja", "TurnoCajaId", "INTEGER DEFAULT 0");
-            EnsureColumn(db, "MovimientosCaja", "CategoriaGasto", "TEXT DEFAULT 'RETIRO_PROVEEDOR'");
-            EnsureColumn(db, "MovimientosCaja", "VentaId", "INTEGER NULL");
+        EnsureColumn(db, "MovimientosCaja", "TurnoCajaId", "INTEGER DEFAULT 0");
+        EnsureColumn(db, "MovimientosCaja", "CategoriaGasto", "TEXT DEFAULT 'RETIRO_PROVEEDOR'");
+        EnsureColumn(db, "MovimientosCaja", "VentaId", "INTEGER NULL");
 
-            EnsureColumn(db, "Ventas", "TurnoCajaId", "INTEGER DEFAULT 0");
-            EnsureColumn(db, "Ventas", "MontoRecibido", "REAL DEFAULT 0");
-            EnsureColumn(db, "Ventas", "Vuelto", "REAL DEFAULT 0");
-            EnsureColumn(db, "Ventas", "GananciaTotal", "REAL DEFAULT 0");
-            EnsureColumn(db, "Ventas", "MontoEfectivo", "REAL DEFAULT 0");
-            EnsureColumn(db, "Ventas", "MontoTarjeta", "REAL DEFAULT 0");
-            EnsureColumn(db, "Ventas", "MontoQr", "REAL DEFAULT 0");
-            EnsureColumn(db, "Ventas", "MontoFiado", "REAL DEFAULT 0");
-        }
-        catch { }
+        EnsureColumn(db, "Ventas", "TurnoCajaId", "INTEGER DEFAULT 0");
+        EnsureColumn(db, "Ventas", "MontoRecibido", "REAL DEFAULT 0");
+        EnsureColumn(db, "Ventas", "Vuelto", "REAL DEFAULT 0");
+        EnsureColumn(db, "Ventas", "GananciaTotal", "REAL DEFAULT 0");
+        EnsureColumn(db, "Ventas", "MontoEfectivo", "REAL DEFAULT 0");
+        EnsureColumn(db, "Ventas", "MontoTarjeta", "REAL DEFAULT 0");
+        EnsureColumn(db, "Ventas", "MontoQr", "REAL DEFAULT 0");
+        EnsureColumn(db, "Ventas", "MontoFiado", "REAL DEFAULT 0");
     }
 
     private static void EnsureColumn(AppDbContext db, string table, string column, string typeDefinition)
@@ -241,6 +245,9 @@ public class AppDbContext : DbContext
                 alterCmd.ExecuteNonQuery();
             }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            throw new InvalidOperationException($"No se pudo agregar la columna {column} a la tabla {table}: {ex.Message}", ex);
+        }
     }
 }

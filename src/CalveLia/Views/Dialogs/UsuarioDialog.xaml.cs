@@ -21,7 +21,7 @@ public partial class UsuarioDialog : Window
             TxtTitulo.Text = "✏️ Modificar Usuario: " + _usuarioExistente.NombreCompleto;
             TxtNombreCompleto.Text = _usuarioExistente.NombreCompleto;
             TxtUsername.Text = _usuarioExistente.Username;
-            TxtPin.Text = _usuarioExistente.Pin ?? _usuarioExistente.PasswordHash;
+            TxtPin.ToolTip = "Dejar vacío para conservar la contraseña / PIN actual";
             ChkActivo.IsChecked = _usuarioExistente.Activo;
 
             // Seleccionar Rol correspondiente
@@ -56,7 +56,7 @@ public partial class UsuarioDialog : Window
             TxtUsername.Focus();
             return;
         }
-        if (string.IsNullOrWhiteSpace(pin))
+        if (string.IsNullOrWhiteSpace(pin) && _usuarioExistente == null)
         {
             MessageBox.Show("Debe asignar una Contraseña o PIN de acceso.", "Validación", MessageBoxButton.OK, MessageBoxImage.Warning);
             TxtPin.Focus();
@@ -66,24 +66,25 @@ public partial class UsuarioDialog : Window
         try
         {
             using var db = new AppDbContext();
+            int idActual = _usuarioExistente?.Id ?? 0;
+
+            // Verificar duplicado
+            if (db.Usuarios.Any(u => u.Username.ToLower() == user && u.Id != idActual))
+            {
+                MessageBox.Show("Ese nombre de usuario ya se encuentra registrado. Elija otro.", "Usuario Duplicado", MessageBoxButton.OK, MessageBoxImage.Warning);
+                TxtUsername.Focus();
+                return;
+            }
 
             if (_usuarioExistente == null)
             {
-                // Verificar duplicado
-                if (db.Usuarios.Any(u => u.Username.ToLower() == user))
-                {
-                    MessageBox.Show("Ese nombre de usuario ya se encuentra registrado. Elija otro.", "Usuario Duplicado", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    TxtUsername.Focus();
-                    return;
-                }
-
                 var nuevo = new Usuario
                 {
                     NombreCompleto = nombre,
                     Username = user,
                     Rol = rol,
-                    Pin = pin,
-                    PasswordHash = pin,
+                    Pin = Usuario.HashClave(pin),
+                    PasswordHash = Usuario.HashClave(pin),
                     Activo = ChkActivo.IsChecked ?? false,
                     CreatedAt = DateTime.Now
                 };
@@ -97,8 +98,11 @@ public partial class UsuarioDialog : Window
                     bd.NombreCompleto = nombre;
                     bd.Username = user;
                     bd.Rol = rol;
-                    bd.Pin = pin;
-                    bd.PasswordHash = pin;
+                    if (pin.Length > 0)
+                    {
+                        bd.Pin = Usuario.HashClave(pin);
+                        bd.PasswordHash = Usuario.HashClave(pin);
+                    }
                     bd.Activo = ChkActivo.IsChecked ?? false;
                 }
             }
