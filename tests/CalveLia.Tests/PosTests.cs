@@ -63,7 +63,13 @@ public class PosTests
         vm.PropertyChanged += (s, e) => cambios.Add(e.PropertyName);
         vm.Descuento = 700;
         Assert.Contains(nameof(PosViewModel.Total), cambios);
+        Assert.Contains(nameof(PosViewModel.Vuelto), cambios);
         Assert.Equal(5000, vm.Total);
+
+        cambios.Clear();
+        vm.MontoRecibido = 6000;
+        Assert.Contains(nameof(PosViewModel.Vuelto), cambios);
+        Assert.Equal(1000, vm.Vuelto);
 
         vm.Descuento = 9000;
         Assert.Equal(0, vm.Total);

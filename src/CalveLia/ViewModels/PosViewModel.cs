@@ -23,6 +23,7 @@ namespace CalveLia.ViewModels
 
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(Total))]
+        [NotifyPropertyChangedFor(nameof(Vuelto))]
         private decimal _descuento = 0;
 
         [ObservableProperty]
@@ -32,6 +33,7 @@ namespace CalveLia.ViewModels
         private Categoria? _categoriaSeleccionada;
 
         [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(Vuelto))]
         private decimal _montoRecibido = 0;
 
         [ObservableProperty]
