@@ -106,7 +106,7 @@ namespace CalveLia.ViewModels
 
                 // Top 20 Productos más vendidos (por cantidad)
                 TopProductos.Clear();
-                var topList = ventas.SelectMany(v => v.Items)
+                var topList = ventasValidas.SelectMany(v => v.Items)
                     .GroupBy(it => it.Nombre)
                     .Select(g => new ReporteItemFila
                     {
@@ -122,7 +122,7 @@ namespace CalveLia.ViewModels
 
                 // Ventas por día
                 VentasPorDia.Clear();
-                var diasList = ventas
+                var diasList = ventasValidas
                     .GroupBy(v => v.Fecha.Date)
                     .OrderByDescending(g => g.Key)
                     .Select(g => new ReporteItemFila
