@@ -57,7 +57,12 @@ public partial class CerrarCajaDialog : Window
 
     private void BtnConfirmar_Click(object sender, RoutedEventArgs e)
     {
-        decimal.TryParse(TxtEfectivoReal.Text, out decimal real);
+        if (!decimal.TryParse(TxtEfectivoReal.Text, out decimal real))
+        {
+            MessageBox.Show("Ingrese el efectivo real contado en caja.", "Validación", MessageBoxButton.OK, MessageBoxImage.Warning);
+            TxtEfectivoReal.Focus();
+            return;
+        }
         decimal diff = real - _esperado;
 
         try

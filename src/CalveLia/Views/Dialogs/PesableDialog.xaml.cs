@@ -96,6 +96,8 @@ namespace CalveLia.Views.Dialogs
                 }
                 else
                 {
+                    CantidadKgCalculada = 0;
+                    SubtotalCalculado = 0;
                     TxtTotalCalculado.Text = "$0";
                 }
             }

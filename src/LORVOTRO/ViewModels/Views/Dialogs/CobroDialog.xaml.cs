@@ -104,6 +104,12 @@ public partial class CobroDialog : Window
 
     private void ProcesarVenta(bool imprimir)
     {
+        if (_metodoPago == "CUENTA_CORRIENTE" && _posVm.ClienteSeleccionado == null)
+        {
+            MessageBox.Show("Seleccione el cliente al que se anota la venta en cuenta corriente.", "Cliente Requerido", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
         decimal.TryParse(TxtRecibido.Text, out decimal recibido);
         if (recibido < _posVm.Total && _metodoPago == "EFECTIVO")
         {

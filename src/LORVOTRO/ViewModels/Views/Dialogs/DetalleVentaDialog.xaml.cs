@@ -106,7 +106,7 @@ public partial class DetalleVentaDialog : Window
                 .Include(v => v.Items)
                 .FirstOrDefault(v => v.Id == _venta.Id);
 
-            if (ventaDb == null) return;
+            if (ventaDb == null || ventaDb.Estado == "DEVUELTA" || ventaDb.Estado == "CANCELADA") return;
 
             // 1. Reincorporar Stock de artículos
             foreach (var item in ventaDb.Items)
