@@ -7,6 +7,7 @@ using CommunityToolkit.Mvvm.Input;
 using CalveLia.Data;
 using CalveLia.Models;
 using CalveLia.Views.Dialogs;
+using Microsoft.EntityFrameworkCore;
 
 namespace CalveLia.ViewModels
 {
@@ -188,6 +189,21 @@ namespace CalveLia.ViewModels
                 return;
             }
             AbrirComprobanteDeMovimiento(MovimientoSeleccionado);
+        }
+
+        [RelayCommand]
+        public void ReimprimirMovimiento()
+        {
+            using var db = new AppDbContext();
+            int? ventaId = MovimientoSeleccionado?.VentaId;
+            var venta = db.Ventas.Include(v => v.Items).Include(v => v.Cliente).FirstOrDefault(v => v.Id == ventaId);
+            if (venta == null)
+            {
+                VerDetalleMovimiento();
+                return;
+            }
+            Services.PrintService.ImprimirTicketVenta(venta);
+            MessageBox.Show($"✓ Ticket #{venta.NroTicket:D6} enviado a la impresora.", "Reimpresión Exitosa", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         [RelayCommand]

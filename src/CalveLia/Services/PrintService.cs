@@ -146,6 +146,7 @@ namespace CalveLia.Services
             {
                 var pd = new PrintDocument();
                 if (targetPrinter != null) pd.PrinterSettings.PrinterName = targetPrinter;
+                int impresas = 0, pagina = 0;
 
                 pd.PrintPage += (s, ev) =>
                 {
@@ -153,6 +154,7 @@ namespace CalveLia.Services
                     if (g == null) return;
 
                     int y = 40;
+                    pagina++;
                     var fontTitulo = new Font("Arial", 16f, FontStyle.Bold);
                     var fontSubtit = new Font("Arial", 10f, FontStyle.Bold);
                     var fontTexto = new Font("Arial", 9f, FontStyle.Regular);
@@ -182,8 +184,9 @@ namespace CalveLia.Services
                     y += 28;
 
                     // Detalle Filas
-                    foreach (var v in ventas.Take(35))
+                    foreach (var v in ventas.Skip(impresas).Take(35))
                     {
+                        impresas++;
                         string clName = v.Cliente?.Nombre ?? "Consumidor Final";
                         if (clName.Length > 22) clName = clName.Substring(0, 22);
 
@@ -198,9 +201,9 @@ namespace CalveLia.Services
                     }
 
                     g.DrawLine(Pens.Gray, 40, 1030, 760, 1030);
-                    g.DrawString(SuiteVersionFooter + " • Documento Oficial de Resumen • Página 1", fontItalica, Brushes.Gray, 40, 1040);
+                    g.DrawString(SuiteVersionFooter + $" • Documento Oficial de Resumen • Página {pagina}", fontItalica, Brushes.Gray, 40, 1040);
 
-                    ev.HasMorePages = false;
+                    ev.HasMorePages = impresas < ventas.Count;
                 };
 
                 pd.Print();

@@ -40,7 +40,7 @@ namespace CalveLia.Views
         {
             if (DataContext is CajaViewModel vm)
             {
-                vm.VerDetalleMovimientoCommand.Execute(null);
+                vm.ReimprimirMovimientoCommand.Execute(null);
             }
         }
 

@@ -31,6 +31,10 @@ public partial class ProductoDialog : Window
             TxtStockMinimo.Text = _productoOriginal.StockMinimo.ToString("0.##");
             ChkEsPesable.IsChecked = _productoOriginal.EsPesable;
             ChkBotonRapido.IsChecked = _productoOriginal.BotonRapido;
+            CmbUnidadMedida.SelectedItem = CmbUnidadMedida.Items.Cast<System.Windows.Controls.ComboBoxItem>().FirstOrDefault(i => i.Content?.ToString() == _productoOriginal.UnidadMedida)
+                ?? CmbUnidadMedida.Items[CmbUnidadMedida.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = _productoOriginal.UnidadMedida })];
+            CmbColorBoton.SelectedItem = CmbColorBoton.Items.Cast<System.Windows.Controls.ComboBoxItem>().FirstOrDefault(i => i.Tag?.ToString() == _productoOriginal.ColorBoton)
+                ?? CmbColorBoton.Items[CmbColorBoton.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = _productoOriginal.ColorBoton, Tag = _productoOriginal.ColorBoton })];
         }
         else
         {
