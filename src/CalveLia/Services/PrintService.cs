@@ -96,18 +96,18 @@ namespace CalveLia.Services
                 {
                     var g = ev.Graphics;
                     if (g == null) return;
-                    var fontSug = new Font("Arial", 7.5f, FontStyle.Bold);
-                    var fontMarca = new Font("Arial", 8.5f, FontStyle.Bold);
+                    var fontComercio = new Font("Arial", 7.5f, FontStyle.Bold);
+                    var fontNombre = new Font("Arial", 8.5f, FontStyle.Bold);
                     var fontPrecio = new Font("Arial", 14f, FontStyle.Bold);
                     var fontBarCode = new Font("Lucida Console", 8f, FontStyle.Regular);
                     var fontVersion = new Font("Arial", 6f, FontStyle.Italic);
 
                     g.DrawRectangle(Pens.Black, 2, 2, 185, 105);
-                    g.DrawString(config.NombreComercio.ToUpperInvariant(), fontSug, Brushes.DarkSlateGray, 6, 6);
+                    g.DrawString(config.NombreComercio.ToUpperInvariant(), fontComercio, Brushes.DarkSlateGray, 6, 6);
                     g.DrawLine(Pens.LightGray, 6, 18, 180, 18);
 
                     string resumen = prod.Nombre.Length > 28 ? prod.Nombre.Substring(0, 28) : prod.Nombre;
-                    g.DrawString(resumen, fontMarca, Brushes.Black, 6, 22);
+                    g.DrawString(resumen, fontNombre, Brushes.Black, 6, 22);
 
                     string precioStr = prod.EsPesable ? $"${prod.PrecioVenta:N0} /Kg" : $"${prod.PrecioVenta:N0}";
                     g.DrawString(precioStr, fontPrecio, Brushes.Black, 6, 38);
@@ -307,8 +307,8 @@ namespace CalveLia.Services
 
             foreach (var item in venta.Items)
             {
-                string fullName = item.Nombre.Length > width - 12 ? item.Nombre.Substring(0, width - 12) : item.Nombre;
-                lineas.Add($"{item.Cantidad:0.##} x {fullName}");
+                string nombre = item.Nombre.Length > width - 12 ? item.Nombre.Substring(0, width - 12) : item.Nombre;
+                lineas.Add($"{item.Cantidad:0.##} x {nombre}");
                 string unit = $"  @ ${item.PrecioUnitario:N0}";
                 string sub = $"${item.Subtotal:N0}";
                 lineas.Add(AlinearColumnas(unit, sub, width));
@@ -376,8 +376,8 @@ namespace CalveLia.Services
 
             foreach (var item in venta.Items)
             {
-                string fullName = item.Nombre.Length > width - 12 ? item.Nombre.Substring(0, width - 12) : item.Nombre;
-                lineas.Add($"{item.Cantidad:0.##} x {fullName}");
+                string nombre = item.Nombre.Length > width - 12 ? item.Nombre.Substring(0, width - 12) : item.Nombre;
+                lineas.Add($"{item.Cantidad:0.##} x {nombre}");
                 string unit = $"  @ ${item.PrecioUnitario:N0}";
                 string sub = $"${item.Subtotal:N0}";
                 lineas.Add(AlinearColumnas(unit, sub, width));

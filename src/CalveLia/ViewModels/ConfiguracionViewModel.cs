@@ -200,10 +200,10 @@ namespace CalveLia.ViewModels
         [RelayCommand]
         public void ContactarSoporte()
         {
-            var waMessage = $"https://wa.me/540000000000?text=Hola,%20deseo%20consultar%20por%20licencia/PCs%20de%20LORVOTRO%20Kiosko.%20HWID:%20{LicenciaHwid}%20InstID:%20{LicenciaInstId}";
+            var url = $"https://wa.me/540000000000?text=Hola,%20deseo%20consultar%20por%20licencia/PCs%20de%20LORVOTRO%20Kiosko.%20HWID:%20{LicenciaHwid}%20InstID:%20{LicenciaInstId}";
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
             {
-                FileName = waMessage,
+                FileName = url,
                 UseShellExecute = true
             });
         }

@@ -87,8 +87,8 @@ namespace CalveLia.Views.Dialogs
             _updating = true;
             try
             {
-                var triming = TxtPesoKg.Text.Replace(',', '.');
-                if (decimal.TryParse(triming, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal cantidad) && cantidad > 0)
+                var texto = TxtPesoKg.Text.Replace(',', '.');
+                if (decimal.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal cantidad) && cantidad > 0)
                 {
                     CantidadKgCalculada = cantidad;
                     SubtotalCalculado = decimal.Round(cantidad * _producto.PrecioVenta, 2);
@@ -109,8 +109,8 @@ namespace CalveLia.Views.Dialogs
             _updating = true;
             try
             {
-                var triming = TxtMontoDinero.Text.Replace(',', '.');
-                if (decimal.TryParse(triming, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal monto) && monto > 0)
+                var texto = TxtMontoDinero.Text.Replace(',', '.');
+                if (decimal.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal monto) && monto > 0)
                 {
                     if (_producto.PrecioVenta > 0)
                     {
