@@ -44,11 +44,7 @@ namespace CalveLia.Services
             {
                 var directory = new DirectoryInfo(BackupsFolder);
                 var backupFiles = directory.GetFiles("*.zip");
-                var orderedFiles = System.Linq.Enumerable.OrderByDescending(backupFiles, f => f.CreationTime);
-                var skippedFiles = System.Linq.Enumerable.Skip(orderedFiles, 30);
-                
-                System.Collections.Generic.IEnumerable<FileInfo> filesToDelete = skippedFiles;
-                foreach (FileInfo file in filesToDelete)
+                foreach (FileInfo file in backupFiles.OrderByDescending(f => f.CreationTime).Skip(30))
                 {
                     file.Delete();
                 }

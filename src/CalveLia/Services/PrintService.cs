@@ -410,7 +410,7 @@ namespace CalveLia.Services
             lineas.Add(new string('-', width));
 
             lineas.Add(AlinearDerecha($"TURNO NRO: #{turno.Id}", width));
-            lineas.Add(AlinearDerecha($"CAJERO: " + turno.Usuario, width));
+            lineas.Add(AlinearDerecha("CAJERO: " + turno.Usuario, width));
             lineas.Add(AlinearDerecha($"APERTURA: {turno.FechaApertura:dd/MM/yyyy HH:mm}", width));
             lineas.Add(AlinearDerecha($"CIERRE:   {DateTime.Now:dd/MM/yyyy HH:mm}", width));
             lineas.Add(new string('-', width));

@@ -60,11 +60,7 @@ namespace CalveLia.ViewModels
             }
 
             // Update MainWindow session indicator
-            var mainVm = MainViewModel.Instance;
-            if (mainVm != null)
-            {
-                mainVm.ActualizarEstadoCaja();
-            }
+            MainViewModel.Instance?.ActualizarEstadoCaja();
         }
 
         [RelayCommand]

@@ -101,11 +101,9 @@ namespace CalveLia.ViewModels
         [RelayCommand]
         public void NuevoProducto()
         {
-            var owner = Application.Current.MainWindow;
             var dialog = new ProductoDialog();
-            dialog.Owner = owner;
-            var rs = dialog.ShowDialog();
-            if (rs == true)
+            dialog.Owner = Application.Current.MainWindow;
+            if (dialog.ShowDialog() == true)
             {
                 CargarProductos();
                 MainViewModel.Instance?.PosVM.CargarBotonesRapidos();
@@ -122,11 +120,9 @@ namespace CalveLia.ViewModels
                 return;
             }
 
-            var owner = Application.Current.MainWindow;
             var dialog = new ProductoDialog(selected);
-            dialog.Owner = owner;
-            var rs = dialog.ShowDialog();
-            if (rs == true)
+            dialog.Owner = Application.Current.MainWindow;
+            if (dialog.ShowDialog() == true)
             {
                 CargarProductos();
                 MainViewModel.Instance?.PosVM.CargarBotonesRapidos();

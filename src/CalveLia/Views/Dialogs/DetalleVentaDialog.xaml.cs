@@ -132,7 +132,7 @@ public partial class DetalleVentaDialog : Window
                     {
                         TurnoCajaId = turnoDb.Id,
                         Fecha = DateTime.Now,
-                        Tipo = $"EGRESO",
+                        Tipo = "EGRESO",
                         Motivo = $"Devolución / Anulación Ticket #{ventaDb.NroTicket:D6}",
                         Monto = montoDevuelto
                     });
