@@ -6,7 +6,7 @@ namespace CalveLia.Data;
 
 /// <summary>
 /// Contexto de base de datos SQLite para CalveLia.
-/// Guarda la base en %APPDATA%\GICKiosko para nunca perder datos en actualizaciones silenciosas.
+/// Guarda la base en %APPDATA%\CalveLia para nunca perder datos en actualizaciones silenciosas.
 /// </summary>
 public class AppDbContext : DbContext
 {

@@ -12,7 +12,7 @@ namespace CalveLia.Services
 {
     public static class PrintService
     {
-        private const string SuiteVersionFooter = "LORVOTRO Suite v1.4.5 - www.kiosko-suite.example";
+        private const string SuiteVersionFooter = "LORVOTRO Suite v" + App.VersionString + " - www.kiosko-suite.example";
 
         public static List<string> GetImpresorasInstaladas()
         {

@@ -16,7 +16,7 @@ namespace CalveLia.Views
         public SplashScreenWindow()
         {
             InitializeComponent();
-            TxtVersionLabel.Text = "v1.4.5 Oficial (Win64)";
+            TxtVersionLabel.Text = $"v{App.VersionString} Oficial (Win64)";
             CargarNombreComercio();
             IniciarCarga();
         }
