@@ -37,17 +37,17 @@ namespace CalveLia
             };
 
             _mutex = new Mutex(true, "CalveLiaSingleInstanceMutex", out bool createdNew);
-                if (!createdNew)
-                {
-                    MessageBox.Show("CalveLia ya se encuentra en ejecución.", "CalveLia", MessageBoxButton.OK, MessageBoxImage.Information);
-                    Shutdown();
-                    return;
-                }
+            if (!createdNew)
+            {
+                MessageBox.Show("CalveLia ya se encuentra en ejecución.", "CalveLia", MessageBoxButton.OK, MessageBoxImage.Information);
+                Shutdown();
+                return;
+            }
 
-                // Forzar modo de cierre para evitar conflictos durante el flujo de inicio secuencial
-                this.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            // Forzar modo de cierre para evitar conflictos durante el flujo de inicio secuencial
+            this.ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
-                base.OnStartup(e);
+            base.OnStartup(e);
 
             // 1. Inicializar Base de Datos Local SQLite
             try
