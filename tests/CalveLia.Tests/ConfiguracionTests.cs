@@ -1,4 +1,5 @@
 using CalveLia.Data;
+using CalveLia.Services;
 using CalveLia.ViewModels;
 using Xunit;
 
@@ -30,5 +31,14 @@ public class ConfiguracionTests
         Assert.False(vm.AutoImprimirTicket);
         Assert.Contains("Default", vm.ImpresorasDisponibles);
         Assert.Equal(new[] { "admin", "cajero" }, vm.Usuarios.Select(u => u.Username));
+        Assert.Equal(ScaleService.GetPuertosDisponibles(), vm.PuertosDisponibles);
+
+        // Sin fila de configuración, los puertos de la balanza se listan igual
+        using (var db = new AppDbContext())
+        {
+            db.Configuracion.RemoveRange(db.Configuracion);
+            db.SaveChanges();
+        }
+        Assert.Equal(ScaleService.GetPuertosDisponibles(), new ConfiguracionViewModel().PuertosDisponibles);
     }
 }

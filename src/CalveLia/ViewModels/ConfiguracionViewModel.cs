@@ -81,15 +81,15 @@ namespace CalveLia.ViewModels
                 BaudRateBalanza = cfg.BaudRateBalanza;
                 ProtocoloBalanza = cfg.ProtocoloBalanza ?? "Systel";
 
-                PuertosDisponibles.Clear();
-                foreach (var p in ScaleService.GetPuertosDisponibles())
-                {
-                    PuertosDisponibles.Add(p);
-                }
-
                 PermitirDecimales = cfg.PermitirDecimales;
                 CantidadDecimales = cfg.CantidadDecimales;
                 AutoImprimirTicket = cfg.AutoImprimirTicket;
+            }
+
+            PuertosDisponibles.Clear();
+            foreach (var p in ScaleService.GetPuertosDisponibles())
+            {
+                PuertosDisponibles.Add(p);
             }
 
             CargarInfoLicencia();
