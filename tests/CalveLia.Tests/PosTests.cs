@@ -26,6 +26,12 @@ public class PosTests
     [Fact]
     public void BuscarSugerencias_PorNombreYCodigoInternoDesdeDosCaracteres()
     {
+        using (var db = new AppDbContext())
+        {
+            db.Productos.First(p => p.CodigoInterno == "202").CodigoBarra = "VILLA500";
+            db.SaveChanges();
+        }
+
         var vm = new PosViewModel();
         vm.ScannerText = "ALFAJOR";
         Assert.Equal(2, vm.Sugerencias.Count);
@@ -33,6 +39,9 @@ public class PosTests
         vm.BuscarSugerencias("30");
         Assert.Equal("Marlboro Box 20", Assert.Single(vm.Sugerencias).Nombre);
         Assert.True(vm.TieneSugerencias);
+
+        vm.BuscarSugerencias("VILLA500");
+        Assert.Equal("Agua Mineral Villavicencio 500ml", Assert.Single(vm.Sugerencias).Nombre);
 
         vm.BuscarSugerencias("3");
         Assert.Empty(vm.Sugerencias);

@@ -15,6 +15,7 @@ public class ProductosClientesTests
         {
             db.Productos.First(p => p.CodigoInterno == "201").StockActual = 10;
             db.Productos.First(p => p.CodigoInterno == "202").StockActual = 3;
+            db.Productos.First(p => p.CodigoInterno == "401").CodigoInterno = "LAY-85";
             db.SaveChanges();
         }
 
@@ -25,6 +26,8 @@ public class ProductosClientesTests
         Assert.Single(vm.Productos);
         vm.FiltroTexto = "7790895000774";
         Assert.Equal("Marlboro Box 20", Assert.Single(vm.Productos).Nombre);
+        vm.FiltroTexto = "LAY-85";
+        Assert.Equal("Papas Lays Clásicas 85g", Assert.Single(vm.Productos).Nombre);
         vm.FiltroTexto = "";
 
         vm.CategoriaFiltro = vm.Categorias.First(c => c.Nombre.StartsWith("Bebidas"));

@@ -73,7 +73,7 @@ namespace CalveLia.ViewModels
                 var txt = texto.ToLower().Trim();
 
                 var sugeridos = db.Productos
-                    .Where(p => p.Activo && (p.CodigoBarra == txt || (p.CodigoInterno != null && p.CodigoInterno.ToLower().Contains(txt)) || p.Nombre.ToLower().Contains(txt)))
+                    .Where(p => p.Activo && ((p.CodigoBarra != null && p.CodigoBarra.ToLower() == txt) || (p.CodigoInterno != null && p.CodigoInterno.ToLower().Contains(txt)) || p.Nombre.ToLower().Contains(txt)))
                     .Take(15)
                     .ToList();
 
@@ -146,7 +146,7 @@ namespace CalveLia.ViewModels
             {
                 using var db = new AppDbContext();
                 var prodBalanza = db.Productos
-                    .FirstOrDefault(p => p.CodigoInterno == scaleRes.CodigoPlu || p.CodigoBarra == scaleRes.CodigoPlu);
+                    .FirstOrDefault(p => p.Activo && (p.CodigoInterno == scaleRes.CodigoPlu || p.CodigoBarra == scaleRes.CodigoPlu));
 
                 if (prodBalanza != null)
                 {

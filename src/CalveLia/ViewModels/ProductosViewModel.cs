@@ -80,8 +80,8 @@ namespace CalveLia.ViewModels
                 var txt = FiltroTexto.ToLower().Trim();
                 query = query.Where(p =>
                     (p.Nombre != null && p.Nombre.ToLower().Contains(txt)) ||
-                    (p.CodigoBarra != null && p.CodigoBarra.Contains(txt)) ||
-                    (p.CodigoInterno != null && p.CodigoInterno.Contains(txt)));
+                    (p.CodigoBarra != null && p.CodigoBarra.ToLower().Contains(txt)) ||
+                    (p.CodigoInterno != null && p.CodigoInterno.ToLower().Contains(txt)));
             }
 
             if (SoloStockBajo)
