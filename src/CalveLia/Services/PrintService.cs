@@ -96,11 +96,12 @@ namespace CalveLia.Services
                 {
                     var g = ev.Graphics;
                     if (g == null) return;
-                    var fontComercio = new Font("Arial", 7.5f, FontStyle.Bold);
-                    var fontNombre = new Font("Arial", 8.5f, FontStyle.Bold);
-                    var fontPrecio = new Font("Arial", 14f, FontStyle.Bold);
-                    var fontBarCode = new Font("Lucida Console", 8f, FontStyle.Regular);
-                    var fontVersion = new Font("Arial", 6f, FontStyle.Italic);
+                    using var fontComercio = new Font("Arial", 7.5f, FontStyle.Bold);
+                    using var fontNombre = new Font("Arial", 8.5f, FontStyle.Bold);
+                    using var fontPrecio = new Font("Arial", 14f, FontStyle.Bold);
+                    using var fontBarCode = new Font("Lucida Console", 8f, FontStyle.Regular);
+                    using var fontVersion = new Font("Arial", 6f, FontStyle.Italic);
+                    using var fontBarras = new Font("Arial", 9.5f, FontStyle.Bold);
 
                     g.DrawRectangle(Pens.Black, 2, 2, 185, 105);
                     g.DrawString(config.NombreComercio.ToUpperInvariant(), fontComercio, Brushes.DarkSlateGray, 6, 6);
@@ -112,7 +113,7 @@ namespace CalveLia.Services
                     string precioStr = prod.EsPesable ? $"${prod.PrecioVenta:N0} /Kg" : $"${prod.PrecioVenta:N0}";
                     g.DrawString(precioStr, fontPrecio, Brushes.Black, 6, 38);
 
-                    g.DrawString("||| || |||| ||| ||||", new Font("Arial", 9.5f, FontStyle.Bold), Brushes.Black, 6, 62);
+                    g.DrawString("||| || |||| ||| ||||", fontBarras, Brushes.Black, 6, 62);
                     string codigo = !string.IsNullOrWhiteSpace(prod.CodigoBarra) ? prod.CodigoBarra : (!string.IsNullOrWhiteSpace(prod.CodigoInterno) ? "PLU: " + prod.CodigoInterno : $"ID #{prod.Id}");
                     g.DrawString(codigo, fontBarCode, Brushes.Black, 6, 78);
                     g.DrawString("CALVELIA", fontVersion, Brushes.Gray, 115, 92);
@@ -155,10 +156,13 @@ namespace CalveLia.Services
 
                     int y = 40;
                     pagina++;
-                    var fontTitulo = new Font("Arial", 16f, FontStyle.Bold);
-                    var fontSubtit = new Font("Arial", 10f, FontStyle.Bold);
-                    var fontTexto = new Font("Arial", 9f, FontStyle.Regular);
-                    var fontItalica = new Font("Arial", 9f, FontStyle.Italic);
+                    using var fontTitulo = new Font("Arial", 16f, FontStyle.Bold);
+                    using var fontSubtit = new Font("Arial", 10f, FontStyle.Bold);
+                    using var fontTexto = new Font("Arial", 9f, FontStyle.Regular);
+                    using var fontItalica = new Font("Arial", 9f, FontStyle.Italic);
+                    using var fontNegrita = new Font("Arial", 9f, FontStyle.Bold);
+                    using var fondoTotales = new SolidBrush(Color.FromArgb(240, 244, 248));
+                    using var fondoCabecera = new SolidBrush(Color.FromArgb(30, 41, 59));
 
                     g.DrawString(config.NombreComercio.ToUpperInvariant(), fontTitulo, Brushes.Black, 40, y);
                     y += 24;
@@ -168,13 +172,13 @@ namespace CalveLia.Services
                     y += 26;
 
                     // Cajon de Totales Ampliado
-                    g.FillRectangle(new SolidBrush(Color.FromArgb(240, 244, 248)), 40, y, 720, 52);
+                    g.FillRectangle(fondoTotales, 40, y, 720, 52);
                     g.DrawRectangle(Pens.LightGray, 40, y, 720, 52);
                     g.DrawString($"Total Facturado: ${total:N0}    |    Ganancia Estimada: ${ganancia:N0}    |    Tickets: {totalTickets}    |    Ticket Promedio: ${(totalTickets > 0 ? total / totalTickets : 0):N0}", fontSubtit, Brushes.DarkSlateGray, 52, y + 18);
                     y += 70;
 
                     // Cabecera de Columnas de la Tabla
-                    g.FillRectangle(new SolidBrush(Color.FromArgb(30, 41, 59)), 40, y, 720, 24);
+                    g.FillRectangle(fondoCabecera, 40, y, 720, 24);
                     g.DrawString("Ticket", fontSubtit, Brushes.White, 45, y + 4);
                     g.DrawString("Fecha / Hora", fontSubtit, Brushes.White, 120, y + 4);
                     g.DrawString("Cliente", fontSubtit, Brushes.White, 250, y + 4);
@@ -194,7 +198,7 @@ namespace CalveLia.Services
                         g.DrawString($"{v.Fecha:dd/MM/yyyy HH:mm}", fontTexto, Brushes.Black, 120, y);
                         g.DrawString(clName, fontTexto, Brushes.Black, 250, y);
                         g.DrawString(v.MetodoPago, fontTexto, Brushes.Black, 410, y);
-                        g.DrawString($"${v.Total:N0}", new Font("Arial", 9f, FontStyle.Bold), Brushes.DarkGreen, 540, y);
+                        g.DrawString($"${v.Total:N0}", fontNegrita, Brushes.DarkGreen, 540, y);
                         g.DrawString(v.Estado, fontTexto, v.Estado == "DEVUELTA" ? Brushes.Red : Brushes.DarkSlateGray, 650, y);
                         y += 20;
                         if (y > 1020) break;
@@ -256,7 +260,7 @@ namespace CalveLia.Services
                     if (g == null) return;
 
                     // Fuente monoespaciada para enmarcar columnas perfectas
-                    var fuente = new Font("Lucida Console", 8.5f, FontStyle.Regular);
+                    using var fuente = new Font("Lucida Console", 8.5f, FontStyle.Regular);
                     float y = 10;
                     float lineHeight = fuente.GetHeight(g) + 2;
 
