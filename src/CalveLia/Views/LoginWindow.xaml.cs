@@ -51,7 +51,10 @@ namespace CalveLia.Views
                 CmbUsuarios.ItemsSource = usuarios;
                 if (usuarios.Any()) CmbUsuarios.SelectedIndex = 0;
             }
-            catch { }
+            catch (System.Exception ex)
+            {
+                MessageBox.Show("Error al cargar usuarios: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
             TxtPassword.Focus();
         }
 

@@ -51,7 +51,10 @@ namespace CalveLia.Views.Dialogs
                 CmbProductos.SelectionChanged += (s, e) => ActualizarPreview();
                 ActualizarPreview();
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Error al cargar productos y configuración: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void ActualizarPreview()

@@ -51,7 +51,10 @@ public partial class ProductoDialog : Window
             CmbCategorias.ItemsSource = cats;
             if (cats.Any()) CmbCategorias.SelectedIndex = 0;
         }
-        catch { }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Error al cargar categorías: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private void BtnGuardar_Click(object sender, RoutedEventArgs e)
@@ -71,9 +74,13 @@ public partial class ProductoDialog : Window
             return;
         }
 
-        decimal.TryParse(TxtPrecioCosto.Text, out decimal precioCosto);
-        decimal.TryParse(TxtStockActual.Text, out decimal stock);
-        decimal.TryParse(TxtStockMinimo.Text, out decimal stockMin);
+        if ((!decimal.TryParse(TxtPrecioCosto.Text, out decimal precioCosto) && !string.IsNullOrWhiteSpace(TxtPrecioCosto.Text)) ||
+            (!decimal.TryParse(TxtStockActual.Text, out decimal stock) && !string.IsNullOrWhiteSpace(TxtStockActual.Text)) ||
+            (!decimal.TryParse(TxtStockMinimo.Text, out decimal stockMin) && !string.IsNullOrWhiteSpace(TxtStockMinimo.Text)))
+        {
+            MessageBox.Show("Por favor ingrese un costo y un stock válidos, o déjelos vacíos.", "Valor Inválido", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
         string colorStr = (CmbColorBoton.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() ?? "#F57C00";
         string umStr = (CmbUnidadMedida.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content?.ToString() ?? "un";
 
@@ -89,7 +96,7 @@ public partial class ProductoDialog : Window
                     existente.Nombre = nombre;
                     existente.CodigoBarra = TxtCodigoBarra.Text.Trim();
                     existente.CodigoInterno = TxtCodigoInterno.Text.Trim();
-                    existente.CategoriaId = (int?)(CmbCategorias.SelectedValue ?? 1);
+                    existente.CategoriaId = (int?)CmbCategorias.SelectedValue;
                     existente.PrecioCosto = precioCosto;
                     existente.PrecioVenta = precioVenta;
                     existente.StockActual = stock;
@@ -108,7 +115,7 @@ public partial class ProductoDialog : Window
                     Nombre = nombre,
                     CodigoBarra = TxtCodigoBarra.Text.Trim(),
                     CodigoInterno = TxtCodigoInterno.Text.Trim(),
-                    CategoriaId = (int?)(CmbCategorias.SelectedValue ?? 1),
+                    CategoriaId = (int?)CmbCategorias.SelectedValue,
                     PrecioCosto = precioCosto,
                     PrecioVenta = precioVenta,
                     StockActual = stock,
