@@ -34,7 +34,7 @@ public partial class DetalleVentaDialog : Window
             if (_venta == null)
             {
                 MessageBox.Show("No se encontró la venta seleccionada.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                Close();
+                Loaded += (s, e) => Close();
                 return;
             }
 
