@@ -230,7 +230,7 @@ namespace CalveLia.ViewModels
                     var match = System.Text.RegularExpressions.Regex.Match(mov.Motivo, @"Ticket #(\d+)");
                     if (match.Success && int.TryParse(match.Groups[1].Value, out int nro))
                     {
-                        venta = db.Ventas.FirstOrDefault(v => v.NroTicket == nro || v.Id == nro);
+                        venta = db.Ventas.FirstOrDefault(v => v.NroTicket == nro) ?? db.Ventas.FirstOrDefault(v => v.Id == nro);
                     }
                 }
 

@@ -73,7 +73,7 @@ public partial class BuscarTicketDialog : Window
         {
             using var db = new AppDbContext();
             // Buscamos por NroTicket o directamente por Id si el número coincide
-            var venta = db.Ventas.FirstOrDefault(v => v.NroTicket == ticketNro || v.Id == ticketNro);
+            var venta = db.Ventas.FirstOrDefault(v => v.NroTicket == ticketNro) ?? db.Ventas.FirstOrDefault(v => v.Id == ticketNro);
 
             if (venta == null)
             {
