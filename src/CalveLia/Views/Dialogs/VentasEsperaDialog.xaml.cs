@@ -34,6 +34,11 @@ public partial class VentasEsperaDialog : Window
             var itemsDeserializados = JsonSerializer.Deserialize<List<CartItemViewModel>>(ventaEspera.ItemsJson);
             if (itemsDeserializados != null)
             {
+                if (_posVm.Items.Count > 0 && MessageBox.Show("El ticket actual tiene productos que se perderán. ¿Desea reemplazarlo por la venta en espera?", "Recuperar Venta", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+                {
+                    return;
+                }
+
                 _posVm.Items.Clear();
                 foreach (var itm in itemsDeserializados)
                 {
@@ -41,6 +46,7 @@ public partial class VentasEsperaDialog : Window
                 }
 
                 _posVm.Descuento = ventaEspera.Descuento;
+                _posVm.ClienteSeleccionado = _posVm.Clientes.FirstOrDefault(c => c.Id == ventaEspera.ClienteId) ?? _posVm.ClienteSeleccionado;
                 _posVm.ActualizarTotales();
 
                 // Eliminar de ventas en espera
