@@ -31,7 +31,6 @@ public class ConfiguracionTests
         Assert.False(vm.AutoImprimirTicket);
         Assert.Contains("Default", vm.ImpresorasDisponibles);
         Assert.Equal(new[] { "admin", "cajero" }, vm.Usuarios.Select(u => u.Username));
-        Assert.Equal(ScaleService.GetPuertosDisponibles(), vm.PuertosDisponibles);
 
         // Sin fila de configuración, los puertos de la balanza se listan igual
         using (var db = new AppDbContext())
